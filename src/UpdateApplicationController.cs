@@ -86,6 +86,7 @@ namespace AutoUpdate
         {
             if (e.Error != null)
             {
+                File.Delete(this.view.Config.FileName);
                 this.RaiseDownloadFailedEvent(new UpdateApplicationErrorEventArgs(e.Error));
             }
             else

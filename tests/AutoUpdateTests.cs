@@ -164,13 +164,15 @@ namespace AutoUpdate.Tests
         }
 
         [Fact]
-        public void DownloadWithoutMethodWritesTheServedFile()
+        public void DownloadWithoutMethodPassesOverAFailingAddressAndWritesTheServedFile()
         {
-            var config = new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "{P}");
+            var config = new MsiAutoUpdateConfig(this.server.Url("missing.msi") + ";" + this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "{P}");
             this.Controller(config).DownloadNewVersion();
 
             Assert.True(this.Raised(string.Format("DownloadSuccess: File {0} successfully downloaded from {1}", config.FileName, config.Uri)));
+            Assert.Equal("DownloadFailed: The remote server returned an error: (404) Not Found.", this.events.First());
             Assert.Equal(Package, System.IO.File.ReadAllBytes(config.FileName));
+            Assert.Equal(new[] { "/missing.msi", "/pkg.msi" }, this.server.Requests.Select(r => r.RawUrl));
         }
 
         [Fact]
@@ -186,6 +188,7 @@ namespace AutoUpdate.Tests
         }
 
         [Theory]
+        [InlineData(null)]
         [InlineData("GET")]
         public void DownloadRaisesFailedWhenEveryAddressFails(string method)
         {
@@ -219,11 +222,14 @@ namespace AutoUpdate.Tests
         }
 
         [Fact]
-        public void UninstallAndInstallRaisesNothingForAnInvalidConfig()
+        public void UninstallAndInstallFailsWithoutThePackageAndRaisesNothingForAnInvalidConfig()
         {
-            System.IO.File.WriteAllBytes(this.File("new.msi"), Package);
-            this.Controller(new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "", installType: InstallTypeEnum.Update)).UninstallAndInstall();
+            this.Controller(new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "{P}")).UninstallAndInstall();
+            Assert.Equal(new[] { "UpdateFailed: Updating version 2.0 failed with error code 1" }, this.events);
 
+            System.IO.File.WriteAllBytes(this.File("new.msi"), Package);
+            this.events.Clear();
+            this.Controller(new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "", installType: InstallTypeEnum.Update)).UninstallAndInstall();
             Assert.Empty(this.events);
         }
 

@@ -206,7 +206,10 @@ namespace AutoUpdate.Msi
                 try
                 {
                     errorCode = this.ExecuteMsiCommand(UpdateConstants.MSIEXEC_INSTALL, this.view.Config.FileName, this.view.Config.CommandLineParameters);
-                    this.RaiseUpdateSuccessEvent(new UpdateApplicationEventArgs(string.Format("Update successful on {0}", this.view.Config.Version)));
+                    if (errorCode == Constants.ERROR_SUCCESS)
+                    {
+                        this.RaiseUpdateSuccessEvent(new UpdateApplicationEventArgs(string.Format("Update successful on {0}", this.view.Config.Version)));
+                    }
                 }
                 catch (Exception ex)
                 {
