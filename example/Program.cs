@@ -2,6 +2,7 @@ namespace AutoUpdate.Example
 {
     using System;
     using AutoUpdate.Msi;
+    using AutoUpdate.Zip;
 
     // The caller's part: a view that holds the config built from the command line and drives the controller.
     public class ConsoleView : IAutoUpdateView
@@ -11,12 +12,20 @@ namespace AutoUpdate.Example
 
         public ConsoleView(string[] args)
         {
-            this.Config = new MsiAutoUpdateConfig(args[1], args[3], args[2], args[4])
+            if (args[0] == "zip")
             {
-                Method = args.Length > 5 ? args[5] : null,
-                Data = args.Length > 6 ? args[6] : null
-            };
-            this.controller = UpdateApplicationController.CreateController(this);
+                this.Config = new AutoUpdateConfig(args[1], args[3], args[2]);
+                this.controller = new ZipUpdateApplicationController(this, args[4]);
+            }
+            else
+            {
+                this.Config = new MsiAutoUpdateConfig(args[1], args[3], args[2], args[4])
+                {
+                    Method = args.Length > 5 ? args[5] : null,
+                    Data = args.Length > 6 ? args[6] : null
+                };
+                this.controller = UpdateApplicationController.CreateController(this);
+            }
 
             this.controller.DownloadProgress += (s, e) => this.Log("DownloadProgress", e, EventLogType.Information);
             this.controller.DownloadSuccess += (s, e) => { this.downloaded = true; this.Log("DownloadSuccess", e, EventLogType.Information); };
@@ -54,9 +63,10 @@ namespace AutoUpdate.Example
 
         public static int Main(string[] args)
         {
-            if (args.Length < 5 || args[0] != "msi")
+            if (args.Length < 5 || (args[0] != "msi" && args[0] != "zip"))
             {
                 Console.Error.WriteLine("usage: msi <uri[;uri...]> <file> <version> <productCode> [method [data]]");
+                Console.Error.WriteLine("       zip <uri[;uri...]> <file> <version> <installFolder>");
                 return 2;
             }
 

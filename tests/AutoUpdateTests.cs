@@ -4,6 +4,7 @@ namespace AutoUpdate.Tests
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.IO;
+    using System.IO.Compression;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
@@ -11,6 +12,7 @@ namespace AutoUpdate.Tests
     using System.Threading;
     using AutoUpdate.Enumerations;
     using AutoUpdate.Msi;
+    using AutoUpdate.Zip;
     using Xunit;
 
     // The caller's part: a view that hands in the config.
@@ -112,7 +114,7 @@ namespace AutoUpdate.Tests
         private static readonly byte[] Package = Encoding.ASCII.GetBytes("new version package");
 
         private readonly string folder = Directory.CreateTempSubdirectory("autoupdate").FullName;
-        private readonly TestServer server = new TestServer(new Dictionary<string, byte[]> { { "pkg.msi", Package } });
+        private readonly TestServer server = new TestServer(new Dictionary<string, byte[]> { { "pkg.msi", Package }, { "app.zip", Zip() } });
         private readonly ConcurrentQueue<string> events = new ConcurrentQueue<string>();
 
         public void Dispose()
@@ -126,9 +128,30 @@ namespace AutoUpdate.Tests
             return Path.Combine(this.folder, name);
         }
 
+        private static byte[] Zip()
+        {
+            var stream = new MemoryStream();
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
+            {
+                foreach (var name in new[] { "version.txt", "lib/new.txt" })
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    {
+                        writer.Write("2.0");
+                    }
+                }
+            }
+
+            return stream.ToArray();
+        }
+
         private UpdateApplicationController Controller(AutoUpdateConfig config)
         {
-            var controller = UpdateApplicationController.CreateController(new TestView(config));
+            return this.Listen(UpdateApplicationController.CreateController(new TestView(config)));
+        }
+
+        private UpdateApplicationController Listen(UpdateApplicationController controller)
+        {
             controller.DownloadSuccess += (s, e) => this.events.Enqueue("DownloadSuccess: " + e.EventMessage);
             controller.DownloadFailed += (s, e) => this.events.Enqueue("DownloadFailed: " + e.EventMessage);
             controller.UpdateSuccess += (s, e) => this.events.Enqueue("UpdateSuccess: " + e.EventMessage);
@@ -231,6 +254,25 @@ namespace AutoUpdate.Tests
             this.events.Clear();
             this.Controller(new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "", installType: InstallTypeEnum.Update)).UninstallAndInstall();
             Assert.Empty(this.events);
+        }
+
+        [Fact]
+        public void ZipUninstallAndInstallExtractsTheDownloadedZipOverTheOldFilesAndFailsOnAnotherFile()
+        {
+            var app = Directory.CreateDirectory(this.File("app")).FullName;
+            System.IO.File.WriteAllText(Path.Combine(app, "version.txt"), "1.0");
+            var config = new AutoUpdateConfig(this.server.Url("app.zip"), "2.0", this.File("app.zip"));
+            var controller = this.Listen(new ZipUpdateApplicationController(new TestView(config), app));
+            controller.DownloadNewVersion();
+            controller.UninstallAndInstall();
+
+            Assert.True(this.Raised("UpdateSuccess: Update successful on 2.0"));
+            Assert.Equal("2.0", System.IO.File.ReadAllText(Path.Combine(app, "version.txt")));
+            Assert.Equal("2.0", System.IO.File.ReadAllText(Path.Combine(app, "lib", "new.txt")));
+
+            System.IO.File.WriteAllBytes(config.FileName, Package);
+            controller.UninstallAndInstall();
+            Assert.StartsWith("UpdateFailed: ", this.events.Last());
         }
 
         [Fact]
