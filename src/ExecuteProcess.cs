@@ -11,7 +11,7 @@ namespace AutoUpdate
 
             try
             {
-                Process p = Process.Start(new ProcessStartInfo(cmd, commandLineArgs)
+                using Process p = Process.Start(new ProcessStartInfo(cmd, commandLineArgs)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,

@@ -46,7 +46,7 @@ namespace AutoUpdate
                 {
                     try
                     {
-                        WebClient myWebClient = new WebClient();
+                        using WebClient myWebClient = new WebClient();
                         myWebClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(wc_DownloadProgressChanged);
                         myWebClient.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadFileCompleted);
 

@@ -222,16 +222,20 @@ namespace AutoUpdate.Tests
             Assert.False(System.IO.File.Exists(config.FileName));
         }
 
-        [Fact]
-        public void DownloadWithProxyConfigGoesThroughTheProxyWithItsCredentials()
+        // A proxy given without credentials is still used; this test server then asks for them with 407.
+        [Theory]
+        [InlineData("user:pass@", "user:pass")]
+        [InlineData("user@", "user:")]
+        [InlineData("", null)]
+        public void DownloadWithProxyConfigGoesThroughTheProxyWithItsCredentials(string credentials, string sent)
         {
-            var config = new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "{P}", proxyconfig: "user:pass@127.0.0.1:" + this.server.Port) { Method = "GET" };
+            var config = new MsiAutoUpdateConfig(this.server.Url("pkg.msi"), "2.0", this.File("new.msi"), "{P}", proxyconfig: credentials + "127.0.0.1:" + this.server.Port) { Method = "GET" };
             this.Controller(config).DownloadNewVersion();
 
-            Assert.Equal(Package, System.IO.File.ReadAllBytes(config.FileName));
+            Assert.Equal(sent != null, System.IO.File.Exists(config.FileName) && Package.SequenceEqual(System.IO.File.ReadAllBytes(config.FileName)));
             var request = this.server.Requests.Last();
             Assert.Equal(this.server.Url("pkg.msi"), request.RawUrl);
-            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pass")), request.ProxyAuthorization);
+            Assert.Equal(sent == null ? null : "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(sent)), request.ProxyAuthorization);
         }
 
         [Fact]

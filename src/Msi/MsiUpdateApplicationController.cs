@@ -85,8 +85,12 @@ namespace AutoUpdate.Msi
             {
                 var parts = this.view.Config.ProxyConfig.Split(new char[] { '@' }, 2);
                 var credentials = parts[0].Split(new char[] { ':' }, 2);
-                WebProxy proxy = new WebProxy(parts[1]);
-                proxy.Credentials = new NetworkCredential(credentials[0], credentials[1]);
+                WebProxy proxy = new WebProxy(parts[parts.Length - 1]);
+                if (parts.Length == 2)
+                {
+                    proxy.Credentials = new NetworkCredential(credentials[0], credentials.Length == 2 ? credentials[1] : string.Empty);
+                }
+
                 req.Proxy = proxy;
             }
 
@@ -137,7 +141,7 @@ namespace AutoUpdate.Msi
                                 
                             // backup the current package
                             string prodPackagePath = installer.get_ProductInfo(config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE);
-                            newprod = config.FileName.Replace("msi", UpdateConstants.BACKUP);
+                            newprod = Path.ChangeExtension(config.FileName, UpdateConstants.BACKUP);
                             File.Copy(prodPackagePath, newprod, true);
 
                             // uninstall current product
