@@ -22,8 +22,8 @@ namespace AutoUpdate.Msi
             }
 
             var uriArray = this.view.Config.Uri.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            int MEGA = 10000;
-            byte[] data = new byte[MEGA];
+            int bufferSize = 10000;
+            byte[] data = new byte[bufferSize];
 
             foreach (var uri in uriArray)
             {
@@ -40,18 +40,18 @@ namespace AutoUpdate.Msi
                     }
                                      
                     // open the file on disk and write the results
-                    using (Stream HDProgram = File.Open(this.view.Config.FileName, FileMode.Create))
+                    using (Stream fileStream = File.Open(this.view.Config.FileName, FileMode.Create))
                     {
                         int length = 0;
                         do
                         {
-                            length = s.Read(data, 0, MEGA);
-                            HDProgram.Write(data, 0, length);
-                            HDProgram.Flush();
+                            length = s.Read(data, 0, bufferSize);
+                            fileStream.Write(data, 0, length);
+                            fileStream.Flush();
 
                         } while (length > 0);
 
-                        HDProgram.Flush();
+                        fileStream.Flush();
                     }
 
                     this.RaiseDownloadCompletedEvent(new UpdateApplicationEventArgs(string.Format("File {0} successfully downloaded from {1}", this.view.Config.FileName, uri)));
@@ -128,7 +128,7 @@ namespace AutoUpdate.Msi
                 if (config.FileName != null)
                 {
                     int result = 0;
-                    string newprod = string.Empty;
+                    string backupPackagePath = string.Empty;
 
                     bool productInstalled = Utility.IsProductExists(config.ProductCode);
                     bool uninstallSuccess = false;
@@ -141,8 +141,8 @@ namespace AutoUpdate.Msi
                                 
                             // backup the current package
                             string prodPackagePath = installer.get_ProductInfo(config.ProductCode, UpdateConstants.PRODUCTINFO_LOCALPACKAGE);
-                            newprod = Path.ChangeExtension(config.FileName, UpdateConstants.BACKUP);
-                            File.Copy(prodPackagePath, newprod, true);
+                            backupPackagePath = Path.ChangeExtension(config.FileName, UpdateConstants.BACKUP);
+                            File.Copy(prodPackagePath, backupPackagePath, true);
 
                             // uninstall current product
                             result = this.ExecuteMsiCommand(UpdateConstants.MSIEXEC_UNINSTALL, config.ProductCode, config.CommandLineParameters);
@@ -169,9 +169,9 @@ namespace AutoUpdate.Msi
                             // rollback the uninstall that was done.
                             if (productInstalled && !string.IsNullOrEmpty(config.ProductCode))
                             {
-                                if (!string.IsNullOrEmpty(newprod) && File.Exists(newprod))
+                                if (!string.IsNullOrEmpty(backupPackagePath) && File.Exists(backupPackagePath))
                                 {
-                                    result = this.ExecuteMsiCommand(UpdateConstants.MSIEXEC_INSTALL, newprod, config.CommandLineParameters);
+                                    result = this.ExecuteMsiCommand(UpdateConstants.MSIEXEC_INSTALL, backupPackagePath, config.CommandLineParameters);
                                     if (result == Constants.ERROR_SUCCESS)
                                     {
                                         // uninstall succeeded rollback and install suceeded, update failed!.
