@@ -127,7 +127,7 @@ namespace AutoUpdate.Msi
 
                 if (config.FileName != null)
                 {
-                    int result = 0;
+                    int result = Constants.ERROR_SUCCESS;
                     string backupPackagePath = string.Empty;
 
                     bool productInstalled = Utility.IsProductExists(config.ProductCode);
@@ -147,7 +147,7 @@ namespace AutoUpdate.Msi
                             // uninstall current product
                             result = this.ExecuteMsiCommand(UpdateConstants.MSIEXEC_UNINSTALL, config.ProductCode, config.CommandLineParameters);
 
-                            if (result == 0)
+                            if (result == Constants.ERROR_SUCCESS)
                             {
                                 uninstallSuccess = true;
                             }
